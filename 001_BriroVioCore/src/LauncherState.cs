@@ -1,4 +1,5 @@
 using BriroVio.Core.Api;
+using BriroVio.Core.Game;
 using BriroVio.Core.Sync;
 using Pelralio.Net;
 
@@ -80,4 +81,32 @@ public sealed record LauncherState
     /// Derived: Update recomputes this after every change, so values set by hand are overwritten.
     /// </summary>
     public PlayState Play { get; init; } = new();
+
+    /// <summary>This state with <see cref="Play"/> worked out again by <see cref="PlayRules"/>.</summary>
+    public LauncherState WithPlay()
+    {
+        var decision = PlayRules.Evaluate(new PlayInputs(
+            Installed, Channel, World,
+            SignedIn: Auth == AuthStatus.SignedIn,
+            Suspended: Auth == AuthStatus.Suspended,
+            ServerReachable: Connection == ConnectionStatus.Online,
+            Syncing: Sync == SyncStatus.Syncing,
+            GameRunning: GameRunning));
+
+        // Builds on disk and none of them usable: the channel's build, beside them under game/,
+        // is the one whose files are missing.
+        var reason = decision.Blocker switch
+        {
+            PlayBlocker.Running => BlockedReason.AlreadyRunning,
+            PlayBlocker.NoBuild or PlayBlocker.Downloading or PlayBlocker.WaitingForServer =>
+                Channel is null ? BlockedReason.NoChannel
+                : Installed.Count > 0 && decision.Blocker == PlayBlocker.NoBuild ? BlockedReason.MissingFiles
+                : BlockedReason.NotInstalled,
+            _ => BlockedReason.None,
+        };
+        var expected = reason == BlockedReason.MissingFiles
+            ? Path.Combine(Path.GetDirectoryName(Installed[0].Dir) ?? "", Channel!.Build)
+            : null;
+        return this with { Play = new PlayState(decision, reason, expected) };
+    }
 }

@@ -2,6 +2,7 @@ using System.Net.Http;
 using BriroVio.Core.Api;
 using BriroVio.Core.Game;
 using BriroVio.Core.Sync;
+using Pelralio.Net;
 
 namespace BriroVio.Core;
 

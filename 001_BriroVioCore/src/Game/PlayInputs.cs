@@ -4,11 +4,11 @@ using BriroVio.Core.Sync;
 
 namespace BriroVio.Core.Game;
 
-/// <summary>Explicit, named inputs to <see cref="PlayPolicy"/>.</summary>
+/// <summary>Explicit, named inputs to <see cref="PlayRules"/>.</summary>
 public sealed record PlayInputs(
     IReadOnlyList<InstalledBuild> Installed,
-    ChannelView Channel,
-    WorldView World,
+    ChannelView? Channel,
+    WorldView? World,
     bool SignedIn,
     bool Suspended,
     bool ServerReachable,

@@ -16,18 +16,6 @@ public enum PlayBlocker
     WaitingForServer   // o build do channel ainda não bate com o mundo
 }
 
-public sealed record PlayDecision(PlayBlocker Blocker, InstalledBuild? Ready);
-
-/// <summary>
-/// World is non-nullable here, yet Compatible and PickCompatible take a null world and then never
-/// match.
-/// </summary>
-public sealed record PlayInputs(
-    bool GameRunning, bool ServerReachable, bool Suspended, bool SignedIn,
-    bool EntitlementRequired, bool HasEntitlement,
-    WorldView World, ChannelInfo? Channel,
-    IReadOnlyList<InstalledBuild> Installed, bool Syncing);
-
 /// Play precisa bater por versão E geometria. Só versão e entra no cliente
 /// errado, servidor de outro commit.
 public static class PlayRules

@@ -53,7 +53,7 @@ public static class AppHost
 
         var controller = new LauncherController(
             api, installer, sessions, settingsStore, launcher,
-            login: ct => BrowserLogin.Run(api, server, "google", OpenBrowser, BrowserLogin.DefaultTimeout, ct),
+            googleLogin: ct => BrowserLogin.Run(api, server, "google", OpenBrowser, BrowserLogin.DefaultTimeout, ct),
             log: log.Write);
 
         // Under NoSelfUpdate the host gets a null Updater, and no update loop is started.

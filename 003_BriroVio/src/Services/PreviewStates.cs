@@ -38,7 +38,7 @@ public static class PreviewStates
         {
             Connection = ConnectionStatus.Online,
             Auth = AuthStatus.SignedIn,
-            Sync = SyncStatus.Synced,
+            Sync = SyncStatus.Idle,
             Profile = new Profile("p1", "Marina", 12, 64, 4500),
             Providers = ["google"],
             Channel = channel,
@@ -56,19 +56,19 @@ public static class PreviewStates
             "welcome" => signedOut,
             "signedout" => signedOut with { Providers = ["google", "dev"] },
             "failedlogin" => signedOut with { AuthError = "Você cancelou o login com o Google." },
-            "signingin" => signedOut with { Auth = AuthStatus.VerifyingToken },
+            "signingin" => signedOut with { Auth = AuthStatus.SigningIn },
             "connecting" => new LauncherState { ServerUrl = ready.ServerUrl },
             "offline" => ready with { Connection = ConnectionStatus.Offline },
             "syncing" => signedOut with
             {
                 Installed = [],
-                Sync = SyncStatus.Installing,
+                Sync = SyncStatus.Syncing,
                 Progress = new InstallProgress(InstallPhase.Downloading, 30 * 1024 * 1024, 82_944_000,
                     38, 203, 12_400_000, TimeSpan.FromSeconds(4)),
             },
             "updating-game" => ready with
             {
-                Sync = SyncStatus.Installing,
+                Sync = SyncStatus.Syncing,
                 Channel = ChannelFor("0.6.0-g9f8e7d6", "0.6.0"),
                 Progress = new InstallProgress(InstallPhase.Downloading, 176 * 1024, 241_000, 1, 2,
                     2_400_000, TimeSpan.FromSeconds(1)),
@@ -81,7 +81,7 @@ public static class PreviewStates
                 SyncError = "Falta espaço em disco: libere pelo menos 400 MB e tente de novo.",
             },
             "suspended" => ready with { Auth = AuthStatus.Suspended, Profile = null },
-            "settings" => ready with { LastVerify = new VerifyReport(203, 0, 0, 0) },
+            "settings" => ready with { LastVerify = new VerifyReport(installed.Id, 203, 0, [], []) },
             _ => ready,
         };
         // Play is derived last, after each scene's overrides are applied.

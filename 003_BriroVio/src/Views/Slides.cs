@@ -38,3 +38,6 @@ public static class Slides
         .Select(s => new Uri($"avares://BriroVio/Assets/Carousel/{s.Image}.jpg"))
         .ToList();
 }
+
+/// One carousel slide: the image's file name under Assets/Carousel and its caption.
+public sealed record Slide(string Image, string Overline, string Title, string Body);
