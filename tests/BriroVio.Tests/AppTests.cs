@@ -1,9 +1,17 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.VisualTree;
+using BriroVio.Core;
+using BriroVio.Core.Api;
+using BriroVio.Core.Distribution;
+using BriroVio.Core.Game;
 using BriroVio.Core.Presentation;
+using BriroVio.Core.Session;
+using BriroVio.Core.Settings;
+using BriroVio.Core.Sync;
 using BriroVio.Services;
 using BriroVio.ViewModels;
 using BriroVio.Views;
@@ -54,5 +62,44 @@ public class AppTests
             Assert.False(drawer.IsVisible);
             window.Close();
         }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task AutomationSignsInPlaysAndClosesOnALiveController()
+    {
+        var root = Directory.CreateTempSubdirectory("briro-auto-").FullName;
+        try
+        {
+            var src = Directory.CreateDirectory(Path.Combine(root, "src")).FullName;
+            File.WriteAllText(Path.Combine(src, "game.sh"), "#!/bin/sh\necho \"$BRIROVIO\" > ran.txt\n");
+            var dist = Path.Combine(root, "dist");
+            Publisher.Publish(src, dist, "stable", "b1", "0.5.0", "geo-1", "game.sh");
+            using var server = StubServer.Start(dist);
+            var paths = new LauncherPaths(Path.Combine(root, "data"));
+            var http = new HttpClient();
+            var controller = new LauncherController(new LauncherApi(http, server.Url),
+                new BuildInstaller(paths, http, [TrustedKey.Parse(Publisher.TrustedKeyLine())]),
+                new SessionStore(paths), new SettingsStore(paths), new GameLauncher(null),
+                options: new ControllerOptions
+                {
+                    Getenv = k => k == LauncherSettings.ServerVariable ? server.Url : null,
+                    RefreshInterval = TimeSpan.FromMilliseconds(100),
+                });
+
+            // The shutdown itself is posted to Avalonia's UI thread; the automation's last word says it asked for it.
+            var closing = new TaskCompletionSource();
+            Automation.Attach(controller, LaunchOptions.Parse(["--auto-login", "dev:Ana", "--auto-play", "--auto-exit", "played"]),
+                new ClassicDesktopStyleApplicationLifetime(),
+                line => { if (line.Contains("fechando o launcher")) closing.TrySetResult(); });
+            using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            var run = controller.RunAsync(stop.Token);
+            await closing.Task.WaitAsync(stop.Token);
+            stop.Cancel();
+            await run;
+
+            Assert.Equal("ana", controller.State.Profile?.Nickname);
+            Assert.Equal("1", File.ReadAllText(Path.Combine(paths.GameDir("b1"), "ran.txt")).Trim());
+        }
+        finally { Directory.Delete(root, true); }
     }
 }

@@ -148,7 +148,7 @@ public sealed class InstallTests : IDisposable
             new InlineProgress<InstallProgress>(_ => { }), CancellationToken.None);
 
         Assert.True(report.Healthy);
-        Assert.Equal(["Pelralio.exe", "data/a.bin"], report.RepairedPaths.Order());
+        Assert.Equal(["Pelralio.exe", "data/a.bin"], report.RepairedPaths.Order(StringComparer.Ordinal));
         Assert.Equal("v1", File.ReadAllText(build.ExePath));
         Assert.Equal(30_000, new FileInfo(Path.Combine(build.Dir, "data", "a.bin")).Length);
         Assert.Equal(3, counter.Count);

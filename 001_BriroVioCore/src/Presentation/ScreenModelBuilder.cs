@@ -85,7 +85,7 @@ public static class ScreenModelBuilder
     private static (string Title, string Detail, StatusTone Tone) Status(LauncherState s)
     {
         if (s.GameRunning)
-            return (LauncherText.PlayBlocked(BlockedReason.AlreadyRunning)!, "Bom jogo! Fico aqui esperando você voltar.", StatusTone.Good);
+            return ("O jogo está aberto", "Bom jogo! Fico aqui esperando você voltar.", StatusTone.Good);
         if (s.Connection == ConnectionStatus.Unknown)
             return ("Conectando…", "Procurando o servidor do Pelralio.", StatusTone.Neutral);
         if (s.Connection == ConnectionStatus.Offline)
