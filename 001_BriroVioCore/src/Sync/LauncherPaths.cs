@@ -11,7 +11,8 @@ public sealed class LauncherPaths(string root)
 
     /// <summary>LocalApplicationData/Pelralio (no Linux, respeita XDG_DATA_HOME).</summary>
     public static string DefaultRoot() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pelralio");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "Pelralio");
 
     /// <summary>Os builds montados, uma pasta por id.</summary>
     public string Games => Path.Combine(Root, "game");
