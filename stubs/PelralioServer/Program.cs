@@ -4,8 +4,8 @@
 //   serve    answers the launcher's API and serves the published builds on 127.0.0.1
 return args.FirstOrDefault() switch
 {
-    "publish" => Publisher.Main(args[1..]),
-    "serve" => await StubServer.Main(args[1..]),
+    "publish" => Publisher.Run(args[1..]),
+    "serve" => await StubServer.Run(args[1..]),
     _ => Usage(),
 };
 

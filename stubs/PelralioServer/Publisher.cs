@@ -17,7 +17,7 @@ using ZstdSharp;
 
 public static class Publisher
 {
-    public static int Main(string[] args)
+    public static int Run(string[] args)
     {
         var opts = new Dictionary<string, string>();
         for (var i = 0; i + 1 < args.Length; i += 2) opts[args[i].TrimStart('-')] = args[i + 1];

@@ -88,8 +88,7 @@ public sealed class StubServer : IDisposable
     public void Dispose() => listener.Close();
 
     /// <summary><c>PelralioServer serve ...</c>: runs until the process is killed.</summary>
-#pragma warning disable CS7022 // Program.cs's top-level code is the entry point; this one is called by it.
-    public static async Task<int> Main(string[] args)
+    public static async Task<int> Run(string[] args)
     {
         int port = 0, species = 64;
         string? distRoot = null;
@@ -120,7 +119,6 @@ public sealed class StubServer : IDisposable
         await Task.Delay(Timeout.Infinite);
         return 0;
     }
-#pragma warning restore CS7022
 
     private async Task AcceptLoopAsync()
     {

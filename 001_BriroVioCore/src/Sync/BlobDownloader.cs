@@ -17,30 +17,19 @@ public sealed class BlobDownloader(HttpClient http, BlobStore store, LauncherPat
         Directory.CreateDirectory(paths.StoreTemp);
         var tmp = Path.Combine(paths.StoreTemp, file.Sha256 + "." + Guid.NewGuid().ToString("N") + ".tmp");
 
-        // Prazo de silêncio, não de total: cada leitura que traz bytes rearma o relógio.
-        using var stall = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        stall.CancelAfter(options.StallTimeout);
         try
         {
-            using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, stall.Token)
+            using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct)
                 .ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
-            await using var body = await response.Content.ReadAsStreamAsync(stall.Token).ConfigureAwait(false);
+            await using var body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
             await using (var output = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None,
                              81920, FileOptions.Asynchronous))
             {
-                var counted = new CountingStream(body, n =>
-                {
-                    stall.CancelAfter(options.StallTimeout);
-                    addBytes(n);
-                });
-                await BlobDecoder.DecodeAsync(counted, output, file.Size, file.Sha256, stall.Token).ConfigureAwait(false);
+                var counted = new CountingStream(body, addBytes);
+                await BlobDecoder.DecodeAsync(counted, output, file.Size, file.Sha256, ct).ConfigureAwait(false);
             }
             store.Add(file.Sha256, tmp);
-        }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
-        {
-            throw new TimeoutException($"o blob {file.Sha256[..12]}… parou de chegar");
         }
         catch (IntegrityException e)
         {

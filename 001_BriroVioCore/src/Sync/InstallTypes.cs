@@ -38,11 +38,7 @@ public sealed class ChannelMismatchException(string message) : Exception(message
 
 /// <summary>Não cabe no disco: <see cref="Needed"/> bytes, <see cref="Free"/> livres.</summary>
 public sealed class NotEnoughDiskException(long needed, long free)
-    : Exception($"espaço insuficiente: precisa de {needed} bytes, há {free} livres")
-{
-    public long Needed { get; } = needed;
-    public long Free { get; } = free;
-}
+    : Exception($"espaço insuficiente: precisa de {needed} bytes, há {free} livres");
 
 /// <summary>Por que a pasta do jogo não pode ser mexida agora.</summary>
 public enum BuildBlocker

@@ -53,7 +53,4 @@ public sealed class DownloadOptions
 
     /// <summary>Blobs baixados ao mesmo tempo (e arquivos conferidos ao mesmo tempo).</summary>
     public int Parallelism { get; init; } = 4;
-
-    /// <summary>Um blob que fica este tempo sem mandar byte nenhum falha (o HttpClient não tem prazo total).</summary>
-    public TimeSpan StallTimeout { get; init; } = TimeSpan.FromSeconds(30);
 }
