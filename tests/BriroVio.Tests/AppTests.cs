@@ -38,7 +38,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task PreviewSceneShowsItsPanelAndTheDrawerOpensAndCloses()
+    public async Task PreviewSceneShowsItsPanelTheCarouselMovesAndTheDrawerOpensAndCloses()
     {
         using var session = HeadlessUnitTestSession.StartNew(typeof(AppTests));
         await session.Dispatch(() =>
@@ -53,6 +53,15 @@ public class AppTests
             Assert.True(Shown("Entre para pescar"));
             Assert.True(Shown("Conta de teste"));
             Assert.False(Shown("Ancorado por enquanto"));
+
+            // The carousel: → and ← move the caption to the next and back to the first slide, wrapping.
+            var overline = window.FindControl<TextBlock>("OverlineText")!;
+            Assert.Equal(Slides.All[0].Overline, overline.Text);
+            window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+            Assert.Equal(Slides.All[1].Overline, overline.Text);
+            window.KeyPress(Key.Left, RawInputModifiers.None, PhysicalKey.ArrowLeft, null);
+            window.KeyPress(Key.Left, RawInputModifiers.None, PhysicalKey.ArrowLeft, null);
+            Assert.Equal(Slides.All[^1].Overline, overline.Text);
 
             var drawer = window.FindControl<Panel>("Drawer")!;
             Assert.False(drawer.IsVisible);
@@ -101,5 +110,40 @@ public class AppTests
             Assert.Equal("1", File.ReadAllText(Path.Combine(paths.GameDir("b1"), "ran.txt")).Trim());
         }
         finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public void UninstallRemovesTheDataFolderReadOnlyFilesIncluded()
+    {
+        var home = Directory.CreateTempSubdirectory("briro-xdg-").FullName;
+        var old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        try
+        {
+            var file = Path.Combine(LauncherPaths.DefaultRoot(), "game", "b1", "Pelralio.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, "x");
+            File.SetAttributes(file, FileAttributes.ReadOnly);
+            AppHost.RemoveUserData();
+            Assert.False(Directory.Exists(Path.Combine(home, "Pelralio")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
+            Directory.Delete(home, true);
+        }
+    }
+
+    [Fact]
+    public void CarouselCrossFadesAcrossEachBoundaryAndWraps()
+    {
+        var line = new CarouselTimeline(3, TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(2));
+        Assert.Equal((0, 1, 0d, 1d), Pick(line.At(TimeSpan.FromSeconds(1))));
+        // At the 6 s boundary slide 0 is half blended into slide 1, the caption hidden.
+        Assert.Equal((0, 1, 0.5, 0d), Pick(line.At(TimeSpan.FromSeconds(6))));
+        Assert.Equal((2, 0, 0.5, 0d), Pick(line.At(TimeSpan.FromSeconds(18))));
+        Assert.Throws<ArgumentOutOfRangeException>(() => new CarouselTimeline(1, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1)));
+
+        static (int, int, double, double) Pick(CarouselFrame f) => (f.Current, f.Next, Math.Round(f.Fade, 3), f.CaptionOpacity);
     }
 }
