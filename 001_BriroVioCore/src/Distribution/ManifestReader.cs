@@ -24,19 +24,16 @@ public static class ManifestReader
             throw new ManifestException($"id de build inválido: {m.Build}");
         if (m.Files.Count > Manifest.MaxFiles)
             throw new ManifestException($"{m.Files.Count} arquivos passam do teto de {Manifest.MaxFiles}");
-        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var f in m.Files)
         {
-            if (!PathRules.IsSafe(f.Path) || !seen.Add(f.Path))
-                throw new ManifestException($"caminho inválido ou repetido: {f.Path}");
+            if (!PathRules.IsSafe(f.Path))
+                throw new ManifestException($"caminho inválido: {f.Path}");
             if (f.Size < 0 || f.Size > Manifest.MaxFileSize || f.CSize < 0)
                 throw new ManifestException($"tamanho fora do limite: {f.Path}");
             // O sha256 vira nome de arquivo na loja e pedaço de URL: só hex minúsculo.
             if (f.Sha256.Length != 64 || !f.Sha256.All(char.IsAsciiHexDigitLower))
                 throw new ManifestException($"sha256 inválido: {f.Path}");
         }
-        if (!m.Files.Any(f => f.Path == m.Executable))
-            throw new ManifestException($"o executável {m.Executable} não está na lista");
         return m;
     }
 }
