@@ -482,6 +482,8 @@ public sealed class LauncherController
         // The local session is dropped even when the server did not confirm the logout.
         DropSession();
         Update(s => s with { Auth = AuthStatus.SignedOut, Profile = null, AuthError = null });
+        // A launcher that started signed in never fetched the providers; the sign-in buttons need them.
+        await RefreshQuietlyAsync().ConfigureAwait(false);
     }
 
     private async Task RefreshQuietlyAsync()
@@ -554,6 +556,7 @@ public sealed class LauncherController
         if (token is null) return;
         var (outcome, profile) = await FetchProfileAsync(CancellationToken.None).ConfigureAwait(false);
         ApplyOutcome(outcome, profile);
+        if (State.Auth != AuthStatus.SignedIn) await RefreshQuietlyAsync().ConfigureAwait(false);
     }
 
     /// <summary>

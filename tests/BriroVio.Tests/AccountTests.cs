@@ -99,10 +99,15 @@ public sealed class AccountTests : IDisposable
         await c.RefreshAsync();
         await c.SignInWithDevAsync("pescador");
         var token = new SessionStore(paths).Load(server.Url, DateTimeOffset.UtcNow)!.Token;
+        // Restored from the saved session, so it never fetched the providers before signing out.
+        var restored = Controller();
+        await restored.RefreshAsync();
+        Assert.Empty(restored.State.Providers);
 
-        await c.SignOutAsync();
-        Assert.Equal(AuthStatus.SignedOut, c.State.Auth);
-        Assert.Null(c.State.Profile);
+        await restored.SignOutAsync();
+        Assert.Equal(AuthStatus.SignedOut, restored.State.Auth);
+        Assert.Null(restored.State.Profile);
+        Assert.Equal(["google", "dev"], restored.State.Providers);
         Assert.Null(new SessionStore(paths).Load(server.Url, DateTimeOffset.UtcNow));
         var e = await Assert.ThrowsAsync<ApiException>(() => new LauncherApi(http, server.Url) { Token = token }.GetMeAsync());
         Assert.Equal(401, e.Status);
