@@ -334,7 +334,8 @@ public sealed class LauncherController
     }
 
     /// <summary>
-    /// Unreachable changes nothing: the saved session stays, and the next check decides.
+    /// Unreachable keeps the saved session, and the next check decides; a sign-in waiting on it
+    /// goes back to unknown, which the next refresh checks.
     /// </summary>
     private enum SessionOutcome { Ok, Invalid, Suspended, Unreachable }
 
@@ -383,6 +384,9 @@ public sealed class LauncherController
                 // once it is lifted.
                 DropSession();
                 Update(s => s with { Auth = AuthStatus.Suspended, Profile = null, AuthError = null });
+                break;
+            case SessionOutcome.Unreachable:
+                Update(s => s.Auth == AuthStatus.SigningIn ? s with { Auth = AuthStatus.Unknown } : s);
                 break;
         }
     }

@@ -35,9 +35,9 @@ public sealed class AccountTests : IDisposable
         Directory.Delete(root, recursive: true);
     }
 
-    private LauncherController Controller(Action<string>? openBrowser = null, TimeSpan? wait = null)
+    private LauncherController Controller(Action<string>? openBrowser = null, TimeSpan? wait = null, HttpClient? client = null)
     {
-        var api = new LauncherApi(http, server.Url);
+        var api = new LauncherApi(client ?? http, server.Url);
         return new LauncherController(api,
             new BuildInstaller(paths, http, []), new SessionStore(paths), new SettingsStore(paths), new GameLauncher(),
             googleLogin: ct => BrowserLogin.Run(api, server.Url, "google", openBrowser ?? (_ => { }),
@@ -69,6 +69,32 @@ public sealed class AccountTests : IDisposable
         await next.RefreshAsync();
         Assert.Equal(AuthStatus.SignedIn, next.State.Auth);
         Assert.Equal(first.State.Profile, next.State.Profile);
+    }
+
+    /// <summary>Answers 503 to the profile request while <see cref="Fail"/> is set.</summary>
+    private sealed class ProfileOutage() : DelegatingHandler(new HttpClientHandler())
+    {
+        public bool Fail { get; set; } = true;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Fail && request.RequestUri!.AbsolutePath == "/v1/me"
+                ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable))
+                : base.SendAsync(request, ct);
+    }
+
+    [Fact]
+    public async Task SignIn_ProfileUnreachable_TheNextRefreshChecksItAgain()
+    {
+        var outage = new ProfileOutage();
+        var c = Controller(client: new HttpClient(outage));
+        await c.RefreshAsync();
+        await c.SignInWithDevAsync("pescador");
+        Assert.Equal(AuthStatus.Unknown, c.State.Auth);
+
+        outage.Fail = false;
+        await c.RefreshAsync();
+        Assert.Equal(AuthStatus.SignedIn, c.State.Auth);
+        Assert.Equal("pescador", c.State.Profile?.Nickname);
     }
 
     [Fact]

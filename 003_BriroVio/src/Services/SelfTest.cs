@@ -107,21 +107,22 @@ public static class SelfTest
         });
 
         // --- decodificação e autenticidade do pacote do publicador (mesmo código do caminho real) ---
-        var manifest = Resource("golden-manifest.json");
+        // Read on first use inside a check, so a missing resource fails that check, not the run.
+        var manifest = new Lazy<byte[]>(() => Resource("golden-manifest.json"));
 
         T("assinatura Ed25519 e leitura do manifesto do publicador", () =>
         {
             // Trim drops a trailing newline from the key file before parsing.
             var key = TrustedKey.Parse(Encoding.UTF8.GetString(Resource("golden.pub")).Trim());
-            SignatureVerifier.Verify(manifest, Resource("golden-manifest.json.sig"), new List<TrustedKey> { key });
-            Guard(ManifestReader.Parse(manifest).Files.Count > 0, "manifesto sem arquivos");
+            SignatureVerifier.Verify(manifest.Value, Resource("golden-manifest.json.sig"), new List<TrustedKey> { key });
+            Guard(ManifestReader.Parse(manifest.Value).Files.Count > 0, "manifesto sem arquivos");
         });
 
         T("manifesto adulterado é recusado", () =>
         {
             var key = TrustedKey.Parse(Encoding.UTF8.GetString(Resource("golden.pub")).Trim());
             // Cloned so the bit flip does not alter the shared manifest bytes.
-            var tampered = (byte[])manifest.Clone();
+            var tampered = (byte[])manifest.Value.Clone();
             // Flips the lowest bit of the middle byte; for a 1000-byte manifest that is byte 500.
             // One changed bit must be enough to fail verification.
             tampered[tampered.Length / 2] ^= 1;

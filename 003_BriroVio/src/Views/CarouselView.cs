@@ -136,7 +136,10 @@ public sealed class CarouselView : Control
         // Only a settled, unchanged slide is a no-op; during a fade, a repeat restarts the fade
         // from the frame shown now.
         if (index == current && manualFrom is null) return;
-        manualFrom = frame;
+        // During a fade, what is on screen is the old snapshot crossing to the target.
+        manualFrom = manualFrom is { } old
+            ? old with { Next = manualTo, NextMotion = manualToMotion, Fade = Smooth((Now - manualStart) / ManualFade) }
+            : frame;
         manualTo = index;
         // The target is another image already in motion. Remember what it
         // currently renders, then ride its own motion clock to its own crop
