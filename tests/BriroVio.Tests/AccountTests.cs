@@ -10,7 +10,7 @@ using Xunit;
 namespace BriroVio.Tests;
 
 /// <summary>
-/// Issue 4: the server calls, signing in and out, the saved session and the channel setting,
+/// The server calls, signing in and out, the saved session and the channel setting,
 /// through LauncherController with the real API and stores against the stand-in server.
 /// </summary>
 public sealed class AccountTests : IDisposable

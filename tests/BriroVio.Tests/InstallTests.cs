@@ -8,7 +8,7 @@ using Xunit;
 namespace BriroVio.Tests;
 
 /// <summary>
-/// Issue 3: installing, updating and verifying a build through BuildInstaller as AppHost makes it,
+/// Installing, updating and verifying a build through BuildInstaller as AppHost makes it,
 /// with a real HttpClient against builds published by the stand-in and served on loopback.
 /// </summary>
 public sealed class InstallTests : IDisposable

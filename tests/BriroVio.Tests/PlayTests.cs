@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BriroVio.Tests;
 
-/// <summary>Issue 5: the play rules, starting the game, and what the window shows.</summary>
+/// <summary>The play rules, starting the game, and what the window shows.</summary>
 public sealed class PlayTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("briro-play-").FullName;

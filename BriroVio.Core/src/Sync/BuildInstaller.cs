@@ -3,7 +3,7 @@ using BriroVio.Core.Distribution;
 
 namespace BriroVio.Core.Sync;
 
-/// <summary>Baixa os blobs do canal, monta o build e aponta o canal (§8.7, §8.8).</summary>
+/// <summary>Baixa os blobs do canal, monta o build e aponta o canal.</summary>
 public sealed class BuildInstaller : IBuildInstaller
 {
     /// <summary>Último arquivo escrito numa pasta de build: se não existe, a pasta está incompleta.</summary>
@@ -67,7 +67,7 @@ public sealed class BuildInstaller : IBuildInstaller
         try
         {
             paths.EnsureCreated();
-            // Já montado: só garante que o canal aponta para ele (§8.8 passo 1).
+            // Já montado: só garante que o canal aponta para ele.
             var done = Installed().FirstOrDefault(b => b.Id == channel.Build && b.ManifestSha256 == channel.ManifestSha256);
             if (done is not null)
             {
@@ -126,7 +126,7 @@ public sealed class BuildInstaller : IBuildInstaller
         var partial = final + ".partial-" + Guid.NewGuid().ToString("N")[..8];
         try
         {
-            // Tudo pronto antes do rename: a pasta nunca aparece pela metade (§8.8 passo 6).
+            // Tudo pronto antes do rename: a pasta nunca aparece pela metade.
             var reporter = new ProgressReporter(progress, InstallPhase.Installing, 0, m.Files.Count);
             foreach (var file in m.Files)
             {
@@ -243,7 +243,7 @@ public sealed class BuildInstaller : IBuildInstaller
 
     /// <summary>
     /// Revalida byte a byte e troca o que não confere pelo blob do manifesto. Build passado ou de depois,
-    /// tanto faz: só confia na loja quem está validado em origem (§8.7), e reparar não é mudar de canal.
+    /// tanto faz: só confia na loja quem está validado em origem, e reparar não é mudar de canal.
     /// A pasta abre com FileShare.ReadWrite: se o jogo estiver aberto, o atrito é do refresh automático
     /// (ele aborta), mas aqui roda o desinstalar, o reparar e o verificar pela mão, e deles ninguém aborta.
     /// </summary>
@@ -278,7 +278,7 @@ public sealed class BuildInstaller : IBuildInstaller
         {
             var file = manifest.Files.First(f => f.Path == path);
             if (store.Has(file.Sha256, file.Size)) { FileLinker.Link(store.PathOf(file.Sha256), PathRules.SafeJoin(paths.GameDir(buildId), path)); repaired.Add(path); log?.Invoke($"reparado: {path}"); continue; }
-            if (distBaseUrl == "") continue;          // Sem o host de backup do canal, corrompido vira falha (§8.7 passo 3)
+            if (distBaseUrl == "") continue;          // Sem o host de backup do canal, corrompido vira falha
             try
             {
                 await new BlobDownloader(http, store, paths, distBaseUrl, options, log)

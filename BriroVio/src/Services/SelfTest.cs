@@ -14,7 +14,7 @@ namespace BriroVio.Services;
 /// <summary>
 /// Conferência rápida do pacote, chamada <c>--selftest</c>. O launcher é janela sem console, então
 /// teste pelo terminal acusaria falso negativo; este roda tudo: desserialização dos DTOs, o corpo
-/// do login de teste, a assinatura do manifesto do publicador (<c>docs/ARCH.md</c> §16.6 passo 4) e
+/// do login de teste, a assinatura do manifesto do publicador e
 /// o descompressor de blocos zstd streaming, contra os vetores canônicos, e o <b>guardar/recuperar</b>
 /// da sessão, das configurações e do estado da instalação dentro de uma pasta temporária.
 /// </summary>

@@ -9,7 +9,7 @@ namespace BriroVio.Services;
 /// <para>
 /// Autoatualização do <b>launcher</b> (com o app já instalado), pela feed do Velopack sobre o
 /// canal <b>público</b> do CDN. O pacote do <b>jogo</b> tem publicador próprio
-/// (<c>BriroVio.Core.Distribution</c>, <c>docs/ARCH.md</c> §16.6), feito do zero e verificado por
+/// (<c>BriroVio.Core.Distribution</c>), feito do zero e verificado por
 /// Ed25519.
 /// </para>
 /// <para>

@@ -6,7 +6,7 @@ namespace BriroVio.Services;
 
 /// <summary>
 /// Garante uma instância por raiz de dados e traz a janela já aberta para frente quando outra
-/// aparece (decisão H8, sobre Avalonia). Protege o jogo inteiro: duas
+/// aparece. Protege o jogo inteiro: duas
 /// instâncias disputariam <c>install.json</c>, o staging e a janela.
 /// </summary>
 public static class SingleInstance
@@ -15,7 +15,7 @@ public static class SingleInstance
     // coletado e o SO solta o mutex a qualquer momento.
     private static Mutex? held;
 
-    /// <summary>Título da janela principal (a dos retratos de Conta, DESIGN.md §6.5); a de progresso de
+    /// <summary>Título da janela principal (a dos retratos de Conta); a de progresso de
     /// atualização tem outro título e não é foco de uma segunda instância.</summary>
     public const string MainWindowTitle = "Pelralio";
 
