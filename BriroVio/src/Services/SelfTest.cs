@@ -31,7 +31,7 @@ public static class SelfTest
         var failed = 0;
         // Catches any exception, so one failing check never stops the rest of the battery. Each
         // failure is counted and written with its reason.
-        void T(string name, Action test)
+        void Check(string name, Action test)
         {
             try
             {
@@ -47,20 +47,20 @@ public static class SelfTest
             }
         }
 
-        T("DTO: lista de provedores", () =>
+        Check("DTO: lista de provedores", () =>
         {
             var v = JsonConvert.DeserializeObject<Net.ProvidersView>("{\"providers\":[\"google\",\"dev\"]}")!;
             Guard(v.Providers.Count == 2, "esperava 2 provedores");
         });
 
-        T("DTO: login (data com fuso)", () =>
+        Check("DTO: login (data com fuso)", () =>
         {
             var v = JsonConvert.DeserializeObject<Net.TokenLogin>(
                 "{\"id\":\"p\",\"nickname\":\"n\",\"token\":\"t\",\"expiresAt\":\"2030-01-01T00:00:00Z\"}")!;
             Guard(v.ExpiresAt.Year == 2030, "ano");
         });
 
-        T("DTO: perfil com coleção e inventário", () =>
+        Check("DTO: perfil com coleção e inventário", () =>
         {
             var v = JsonConvert.DeserializeObject<Net.MeView>(
                 "{\"id\":\"p\",\"nickname\":\"Marina\",\"money\":12,\"regionId\":\"baia\"," +
@@ -69,13 +69,13 @@ public static class SelfTest
             Guard(v.Discovered.Count == 2 && v.Owned.Count == 1 && v.BaitStock["minhoca"] == 3 && v.Equipped.Rod == "r", "campos do perfil");
         });
 
-        T("DTO: mundo", () =>
+        Check("DTO: mundo", () =>
         {
             var v = JsonConvert.DeserializeObject<Net.WorldView>("{\"geometryHash\":\"g\",\"minClientVersion\":\"0.1.0\",\"hour\":12.5}")!;
             Guard(v.GeometryHash == "g", "geometryHash");
         });
 
-        T("DTO: canal e lista de canais", () =>
+        Check("DTO: canal e lista de canais", () =>
         {
             var c = JsonConvert.DeserializeObject<Api.ChannelView>(
                 "{\"channel\":\"stable\",\"build\":\"b\",\"version\":\"1.0.0\",\"geometryHash\":\"g\",\"distBaseUrl\":\"u\",\"manifestUrl\":\"m\",\"manifestSha256\":\"s\"}")!;
@@ -84,17 +84,15 @@ public static class SelfTest
             Guard(c.Build == "b" && list.Channels.Single().Name == "stable", "canal");
         });
 
-        T("DTO: erro da API com detalhes", () =>
+        Check("DTO: erro da API com detalhes", () =>
         {
             var e = JsonConvert.DeserializeObject<Net.ApiErrorBody>(
                 "{\"error\":{\"code\":\"rate_limited\",\"message\":\"m\",\"details\":{\"retryAfterSeconds\":7}}}")!;
-            // The cast throws if Details is not a Dictionary<string, object>, and T reports that
-            // as an error. The check is that the 7 inside details comes back out as
-            // RetryAfterSeconds.
-            Guard(new Net.ApiException(429, e.Error.Code, e.Error.Message, (Dictionary<string, object>)e.Error.Details).RetryAfterSeconds == 7, "retryAfterSeconds");
+            // The check is that the 7 inside details comes back out as RetryAfterSeconds.
+            Guard(new Net.ApiException(429, e.Error.Code, e.Error.Message, e.Error.Details).RetryAfterSeconds == 7, "retryAfterSeconds");
         });
 
-        T("corpo do login de teste", () =>
+        Check("corpo do login de teste", () =>
         {
             // The handler answers with a valid login reply, so the host is never contacted and the
             // call completes offline.
@@ -110,7 +108,7 @@ public static class SelfTest
         // Read on first use inside a check, so a missing resource fails that check, not the run.
         var manifest = new Lazy<byte[]>(() => Resource("golden-manifest.json"));
 
-        T("assinatura Ed25519 e leitura do manifesto do publicador", () =>
+        Check("assinatura Ed25519 e leitura do manifesto do publicador", () =>
         {
             // Trim drops a trailing newline from the key file before parsing.
             var key = TrustedKey.Parse(Encoding.UTF8.GetString(Resource("golden.pub")).Trim());
@@ -118,7 +116,7 @@ public static class SelfTest
             Guard(ManifestReader.Parse(manifest.Value).Files.Count > 0, "manifesto sem arquivos");
         });
 
-        T("manifesto adulterado é recusado", () =>
+        Check("manifesto adulterado é recusado", () =>
         {
             var key = TrustedKey.Parse(Encoding.UTF8.GetString(Resource("golden.pub")).Trim());
             // Cloned so the bit flip does not alter the shared manifest bytes.
@@ -140,14 +138,14 @@ public static class SelfTest
             throw new InvalidOperationException("aceitou um manifesto adulterado");
         });
 
-        T("blob zstd do publicador (tamanho e SHA-256)", () =>
+        Check("blob zstd do publicador (tamanho e SHA-256)", () =>
         {
             using var output = new MemoryStream();
-            var cache = new MemoryStream(Resource("golden-blob.zst"));
+            var compressed = new MemoryStream(Resource("golden-blob.zst"));
             // The expected length (90_000) and the SHA-256 read from the resource are passed to
             // the decoder. The Guard below also checks the length directly on the output.
             BlobDecoder.DecodeAsync(
-                cache,
+                compressed,
                 output,
                 90_000,
                 Encoding.UTF8.GetString(Resource("golden-blob.sha256")).Trim()).GetAwaiter().GetResult();
@@ -164,7 +162,7 @@ public static class SelfTest
 
             // Save and Load use separate store instances, so the session has to come back from
             // disk rather than from memory. Expiry is set one day after the "now" passed to Load.
-            T("sessão guardada (DPAPI)", () =>
+            Check("sessão guardada (DPAPI)", () =>
             {
                 new SessionStore(paths).Save(new SavedSession(
                     "https://s.test", "tok-0123456789abcdef", "p", "Marina", DateTimeOffset.UtcNow.AddDays(1)));
@@ -172,13 +170,13 @@ public static class SelfTest
                 Guard(back?.Nickname == "Marina", "a sessão não voltou");
             });
 
-            T("configurações", () =>
+            Check("configurações", () =>
             {
                 new SettingsStore(paths).Save(new LauncherSettings { Channel = "beta" });
                 Guard(new SettingsStore(paths).Load().Channel == "beta", "canal");
             });
 
-            T("estado da instalação", () =>
+            Check("estado da instalação", () =>
             {
                 var store = new StateStore(paths);
                 var state = new InstallStateFile { Current = "b1" };
