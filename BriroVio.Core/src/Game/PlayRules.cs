@@ -28,7 +28,7 @@ public static class PlayRules
         !ClientVersion.IsOlder(buildVersion, world.MinClientVersion);
 
     /// O primeiro instalado compatível com o mundo
-    public static InstalledBuild? PickCompatible(System.Collections.Generic.IReadOnlyList<InstalledBuild> installed, WorldView? world) =>
+    public static InstalledBuild? PickCompatible(IReadOnlyList<InstalledBuild> installed, WorldView? world) =>
         installed.FirstOrDefault(b => Compatible(b.Version, b.GeometryHash, world));
 
     /// A lógica do botão, separada da UI para testar sem clicar

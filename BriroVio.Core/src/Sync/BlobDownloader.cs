@@ -7,7 +7,7 @@ namespace BriroVio.Core.Sync;
 /// descomprime conferindo tamanho e sha256 (BlobDecoder) e só então o põe na loja.
 /// </summary>
 public sealed class BlobDownloader(HttpClient http, BlobStore store, LauncherPaths paths, string distBaseUrl,
-                                   DownloadOptions options, Action<string>? log)
+                                   Action<string>? log)
 {
     /// <summary>Garante o blob na loja; <paramref name="addBytes"/> recebe os bytes comprimidos que chegam.</summary>
     public async Task EnsureAsync(ManifestFile file, Action<long> addBytes, CancellationToken ct)

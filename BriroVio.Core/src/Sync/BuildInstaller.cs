@@ -106,7 +106,7 @@ public sealed class BuildInstaller : IBuildInstaller
     private async Task DownloadAsync(ChannelView channel, List<ManifestFile> missing, long bytesTotal,
                                      IProgress<InstallProgress>? progress, CancellationToken ct)
     {
-        var downloader = new BlobDownloader(http, store, paths, channel.DistBaseUrl, options, log);
+        var downloader = new BlobDownloader(http, store, paths, channel.DistBaseUrl, log);
         var reporter = new ProgressReporter(progress, InstallPhase.Downloading, bytesTotal, missing.Count);
         await Parallel.ForEachAsync(missing,
             new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, options.Parallelism), CancellationToken = ct },
@@ -118,7 +118,7 @@ public sealed class BuildInstaller : IBuildInstaller
         reporter.Finish();
     }
 
-    /// <summary>Monta game/build-<id>/ a partir da loja por hardlink/cópia, grava o estado e promove o canal.</summary>
+    /// <summary>Monta game/<id>/ a partir da loja por hardlink/cópia, grava o estado e promove o canal.</summary>
     private InstalledBuild Assemble(FetchedManifest fetched, IProgress<InstallProgress>? progress, CancellationToken ct)
     {
         var m = fetched.Manifest;
@@ -281,7 +281,7 @@ public sealed class BuildInstaller : IBuildInstaller
             if (distBaseUrl == "") continue;          // Sem o host de backup do canal, corrompido vira falha
             try
             {
-                await new BlobDownloader(http, store, paths, distBaseUrl, options, log)
+                await new BlobDownloader(http, store, paths, distBaseUrl, log)
                     .EnsureAsync(file, _ => { }, ct).ConfigureAwait(false);
                 FileLinker.Link(store.PathOf(file.Sha256), PathRules.SafeJoin(paths.GameDir(buildId), path));
                 repaired.Add(path);

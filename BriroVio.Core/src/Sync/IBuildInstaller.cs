@@ -15,10 +15,10 @@ public interface IBuildInstaller
     /// Returns the build for the channel once it is installed, reporting each phase through the
     /// progress sink and stopping when the token is cancelled.
     /// </summary>
-    Task<InstalledBuild> EnsureInstalledAsync(ChannelView channel, System.IProgress<InstallProgress> progress, System.Threading.CancellationToken ct);
+    Task<InstalledBuild> EnsureInstalledAsync(ChannelView channel, IProgress<InstallProgress> progress, CancellationToken ct);
     /// <summary>
     /// Checks an already installed build by its id against files under the given base address,
     /// reporting progress as it goes.
     /// </summary>
-    Task<VerifyReport> VerifyAsync(string buildId, string distBaseUrl, System.IProgress<InstallProgress> progress, System.Threading.CancellationToken ct);
+    Task<VerifyReport> VerifyAsync(string buildId, string distBaseUrl, IProgress<InstallProgress> progress, CancellationToken ct);
 }

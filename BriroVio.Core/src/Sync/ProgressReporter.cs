@@ -85,12 +85,12 @@ internal sealed class ProgressReporter
             // Under 0.2 s of history the rate reads as zero rather than a spike; e.g. 6 MB over 3
             // s gives 2 MB/s.
             double rate =
-                (seconds > 0.2) ? (Math.Max(0.0, (bytesDone - oldest.Bytes) / seconds)) : 0.0;
+                seconds > 0.2 ? Math.Max(0.0, (bytesDone - oldest.Bytes) / seconds) : 0.0;
             // With 10 MB left at 2 MB/s this gives 5 s; no estimate when stalled or already
             // complete.
             TimeSpan? estimatedRemaining =
                 (rate > 1.0 && bytesTotal > bytesDone)
-                    ? (TimeSpan?)TimeSpan.FromSeconds((bytesTotal - bytesDone) / rate)
+                    ? TimeSpan.FromSeconds((bytesTotal - bytesDone) / rate)
                     : null;
             progress = new InstallProgress(
                 overridePhase ?? phase,

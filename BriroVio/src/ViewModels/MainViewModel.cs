@@ -218,7 +218,7 @@ public sealed class MainViewModel : ObservableObject
             // Quoted so a path containing spaces reaches explorer as one argument.
             Process.Start(new ProcessStartInfo("explorer.exe", "\"" + gameFolder + "\"") { UseShellExecute = true });
         }
-        catch (Exception ex) when (ex is System.IO.IOException
+        catch (Exception ex) when (ex is IOException
             or UnauthorizedAccessException
             or System.ComponentModel.Win32Exception)
         {
